@@ -614,7 +614,7 @@ namespace MCEClassLibrary
                     string originatorid = sr.OriginatorId;
                     if (originatorid.Contains("NordeVel"))
                     {
-                        StartTime = originatorid.Substring(9);
+                        StartTime = originatorid.Substring(8);
                     }
                     selectedScheduleEvent = se;
                     break;
