@@ -46,6 +46,7 @@ namespace MCEClassLibrary
         Dictionary<string, string> Descriptions = new Dictionary<string, string>();
         Dictionary<string, string> VirtualChannelList = new Dictionary<string, string>();
         Dictionary<string, string> ServiceIdList = new Dictionary<string, string>();
+        System.Timers.Timer WatchChannelListTimer;
 
         ~CMCEClassLibrary()
         {
@@ -75,6 +76,9 @@ namespace MCEClassLibrary
             WaitRecordTime = Convert.ToInt16(regWaitRecordTime);
 
             MCEDBChannelList = GetMCEDBchannellist();
+            WatchChannelListTimer = new System.Timers.Timer(10000);
+            WatchChannelListTimer.Elapsed += new ElapsedEventHandler(WatchChannelList);
+            WatchChannelListTimer.Start();
         }
 
         #region DeleteMCESchedule
