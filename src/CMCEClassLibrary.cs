@@ -193,11 +193,17 @@ namespace MCEClassLibrary
 
                 ScheduleRequest request = null;
                 CreateScheduleRequestResult result;
-                result = ms.CreateScheduleRequest(reader, ConflictResolutionPolicy.AddScheduleOnConflict, "example", out request);
+                try
+                {
+                    result = ms.CreateScheduleRequest(reader, ConflictResolutionPolicy.AddScheduleOnConflict, "example", out request);
 
-                Trace.WriteLine("[CMCEClassLibrary] AddMCESchedule result = " + result.ToString());
-                reader.Close();
-                stream.Close();
+                    Trace.WriteLine("[CMCEClassLibrary] AddMCESchedule result = " + result.ToString());
+                }
+                finally
+                {
+                    reader.Close();
+                    stream.Close();
+                }
 
                 //冲突
                 if (result == CreateScheduleRequestResult.Conflict ||
@@ -580,12 +586,17 @@ namespace MCEClassLibrary
             XmlReader reader = XmlReader.Create(stream);
 
             Trace.WriteLine("[CMCEClassLibrary] Create EventSchedule OK");
-            result = scheduler.CreateScheduleRequest(reader, policy, "NordeVel" + StartTime, out request);
+            try
+            {
+                result = scheduler.CreateScheduleRequest(reader, policy, "NordeVel" + StartTime, out request);
 
-            Trace.WriteLine("[CMCEClassLibrary] AddMCEEpgSchedule result = " + result.ToString());
-
-            reader.Close();
-            stream.Close();
+                Trace.WriteLine("[CMCEClassLibrary] AddMCEEpgSchedule result = " + result.ToString());
+            }
+            finally
+            {
+                reader.Close();
+                stream.Close();
+            }
             return request;
         }
         #endregion

@@ -29,14 +29,6 @@ namespace MCEClassLibrary.Tests
             {
                 se.GetScheduleRequest().Cancel();
             }
-            ReleaseRequestFile();
-        }
-
-        // The library leaves its request file open when the scheduler throws; let it be finalized.
-        protected static void ReleaseRequestFile()
-        {
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
         }
 
         #region Guide

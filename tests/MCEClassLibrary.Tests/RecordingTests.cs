@@ -26,10 +26,15 @@ namespace MCEClassLibrary.Tests
         [Fact]
         public void UnknownChannelOrAiringAnswersFalse()
         {
+            DateTime football = Airings("Football Tonight", 5)[0][0];
+            DateTime nature = Airings("Nature Hour", 2)[1][0];
+
+            // A refused request leaves the request file free for the next one.
             Assert.Equal("false", Library.AddMCESchedule("42", Stamp(Now(3600)), "30", "0"));
-            ReleaseRequestFile();
+            Assert.Equal("", Library.AddMCESchedule("5", Stamp(football), "30", "0"));
             Assert.Equal("false", Library.AddMCEEpgSchedule("2", Stamp(Now(3600)), "Nature Hour", "0"));
-            Assert.Empty(Schedule());
+            Assert.Equal("", Library.AddMCEEpgSchedule("2", Stamp(nature), "Nature Hour", "0"));
+            Assert.Equal(new[] { FileTime(football), FileTime(nature) }, Schedule().Select(row => row[1]));
         }
 
         [Fact]
