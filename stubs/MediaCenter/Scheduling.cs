@@ -228,10 +228,13 @@ namespace Microsoft.MediaCenter.TV.Scheduling
                 {
                     if (se.GetConflictingScheduleEvents().Count > 0)
                     {
-                        result = CreateScheduleRequestResult.Conflict;
                         if (policy == ConflictResolutionPolicy.AddSchedulesWithNoConflict)
                         {
                             se.State = ScheduleEventStates.Conflict;
+                        }
+                        else
+                        {
+                            result = CreateScheduleRequestResult.Conflict;
                         }
                     }
                 }

@@ -66,15 +66,26 @@ namespace MCEClassLibrary.Tests
             Assert.Equal(quiz.Skip(1).Select(airing => FileTime(airing[0])), rows.Where(row => row[3] == "The \"\"\"Big\"\"\" Quiz").Select(row => row[1]));
         }
 
-        [Fact]
-        public void GuideRecordingOfADeletedEpisodeRestoresIt()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void GuideRecordingOfADeletedEpisodeRestoresIt(bool slotTaken)
         {
             List<DateTime[]> nature = Airings("Nature Hour", 2);
             Library.AddMCEEpgSchedule("2", Stamp(nature[0][0]), "Nature Hour", "1");
-            Library.DeleteMCESchedule(Schedule()[1][5]);
+            List<string[]> rows = Schedule();
+            List<string> expected = nature.Select(airing => "Nature Hour@" + FileTime(airing[0])).ToList();
+            if (slotTaken)
+            {
+                // The third episode's slot goes to Morning Talk; the restored series leaves it out.
+                Library.DeleteMCESchedule(rows[2][5]);
+                Assert.Equal("", Library.AddMCEEpgSchedule("5", Stamp(nature[2][0]), "Morning Talk", "0"));
+                expected[2] = "Morning Talk@" + FileTime(nature[2][0]);
+            }
+            Library.DeleteMCESchedule(rows[1][5]);
 
             Assert.Equal("false", Library.AddMCEEpgSchedule("2", Stamp(nature[1][0]), "Nature Hour", "0"));
-            Assert.Equal(nature.Select(airing => FileTime(airing[0])), Schedule().Select(row => row[1]));
+            Assert.Equal(expected.OrderBy(row => row), Schedule().Select(row => row[3] + "@" + row[1]).OrderBy(row => row));
         }
         #endregion
 
