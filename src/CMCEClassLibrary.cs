@@ -396,7 +396,7 @@ namespace MCEClassLibrary
                 bool bSearchResult = SearchExistCanceledEventSchedule(id, StartTime, ProgramTitle, ms);
                 if (bSearchResult)
                 {
-                    RestoreSeriesScheduleEvent(id, StartTime, ProgramTitle, ms);
+                    strResult = RestoreSeriesScheduleEvent(id, StartTime, ProgramTitle, ms);
                 }
                 else
                 {
@@ -602,7 +602,7 @@ namespace MCEClassLibrary
         #endregion
 
         #region RestoreSeriesScheduleEvent
-        private void RestoreSeriesScheduleEvent(string id, string StartTime, string ProgramTitle, EventSchedule scheduler)
+        private string RestoreSeriesScheduleEvent(string id, string StartTime, string ProgramTitle, EventSchedule scheduler)
         {
             ScheduleRequest sr = null;
             ScheduleEvent selectedScheduleEvent = null;
@@ -651,7 +651,11 @@ namespace MCEClassLibrary
 
             sr.Cancel();
             ScheduleRequest outRequest = null;
-            AddMCEEpgSchedule(id, StartTime, ProgramTitle, "1", ConflictResolutionPolicy.AddSchedulesWithNoConflict, out outRequest);
+            string strResult = AddMCEEpgSchedule(id, StartTime, ProgramTitle, "1", ConflictResolutionPolicy.AddSchedulesWithNoConflict, out outRequest);
+            if (outRequest == null)
+            {
+                return strResult;
+            }
             ICollection<ScheduleEvent> newsr = outRequest.GetScheduleEvents();
             #region regularized delete schedule
             foreach (ScheduleEvent newev in newsr)
@@ -666,6 +670,7 @@ namespace MCEClassLibrary
                 }
             }
             #endregion
+            return strResult;
         }
         #endregion
         #endregion
@@ -805,7 +810,8 @@ namespace MCEClassLibrary
 
                 foreach (ScheduleEvent se in evtSchedules)
                 {
-                    if (!CachedScheduleEvents.ContainsKey(se.Id))
+                    string sCacheKey = se.Id + se.State;
+                    if (!CachedScheduleEvents.ContainsKey(sCacheKey))
                     {
                         string ServiceID = (se.GetExtendedProperty("ServiceID")).ToString();
 
@@ -847,7 +853,7 @@ namespace MCEClassLibrary
                                 sResult1 = "WillOccur";
                             }
                         }
-                        CachedScheduleEvents[se.Id] = "\"" +
+                        CachedScheduleEvents[sCacheKey] = "\"" +
                             servicename + "\",\"" +
                             dtStartTime1.ToLocalTime().ToFileTime().ToString() + "\",\"" +
                             dtEndTime1.ToLocalTime().ToFileTime().ToString() + "\",\"" +
@@ -857,7 +863,7 @@ namespace MCEClassLibrary
                             sResult1 + "\";";
                     }
 
-                    strResult += CachedScheduleEvents[se.Id];
+                    strResult += CachedScheduleEvents[sCacheKey];
                 }
                 Trace.WriteLine("[MCEClassLibrary] GetMCESchedule" + strResult);
                 dbconnection.Close();

@@ -84,7 +84,7 @@ namespace MCEClassLibrary.Tests
             }
             Library.DeleteMCESchedule(rows[1][5]);
 
-            Assert.Equal("false", Library.AddMCEEpgSchedule("2", Stamp(nature[1][0]), "Nature Hour", "0"));
+            Assert.Equal("", Library.AddMCEEpgSchedule("2", Stamp(nature[1][0]), "Nature Hour", "0"));
             Assert.Equal(expected.OrderBy(row => row), Schedule().Select(row => row[3] + "@" + row[1]).OrderBy(row => row));
         }
         #endregion
@@ -93,8 +93,10 @@ namespace MCEClassLibrary.Tests
         [Fact]
         public void ScheduleListsRecordingsOccurringOrToOccur()
         {
-            Library.AddMCESchedule("5", Stamp(Now(0)), "5", "0");
+            Library.AddMCESchedule("5", Stamp(Now(3)), "5", "0");
             Library.AddMCEEpgSchedule("2", Stamp(Airings("Nature Hour", 2)[0][0]), "Nature Hour", "0");
+            // A row read before its recording starts is not given again once it is on.
+            Assert.Equal("WillOccur", Schedule()[0][6]);
             Assert.True(WaitFor(() => Library.GetRecordingScheduleId() != null, 10));
 
             Assert.Equal(new[] { "Nordic Two| | |IsOccurring", "Nordic One|Nature Hour|Wildlife of the north.|WillOccur" },
