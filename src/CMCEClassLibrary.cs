@@ -1074,12 +1074,12 @@ namespace MCEClassLibrary
 				ScheduleEvent nearestSchedule = null;
 
                 #region GetCurrentProgramData
-                bool bResultTemp = GetCurrentProgramData(ServiceIdList[serviceId], out ProgramId, out ProgramTitle, out ProgramTime, out sProgramEndTime);
-                if (bResultTemp == true)
+                bool bIsOnAir = GetCurrentProgramData(ServiceIdList[serviceId], out ProgramId, out ProgramTitle, out ProgramTime, out sProgramEndTime);
+                if (bIsOnAir == true)
                 {
                     nearestSchedule = GetNearestScheduleEvent();
-                    bool bConflictTemp = (null == nearestSchedule) || (null != nearestSchedule && Convert.ToDateTime(sProgramEndTime) < nearestSchedule.StartTime);
-                    if (true != bConflictTemp)
+                    bool bNoConflict = (null == nearestSchedule) || (null != nearestSchedule && Convert.ToDateTime(sProgramEndTime) < nearestSchedule.StartTime);
+                    if (true != bNoConflict)
                     {
                         Trace.WriteLine("[CMCEClassLibrary] RecordCurrentProgram EPGRecord must Conflict switch to Manual record !");
                     }
@@ -1087,8 +1087,8 @@ namespace MCEClassLibrary
                     {
                         bIsRequestLiveStream = true;
 
-                        string rtnTemp = AddMCEEpgSchedule(ProgramId, ProgramTime, ProgramTitle, "0");
-                        if (rtnTemp == "")
+                        string strEpgResult = AddMCEEpgSchedule(ProgramId, ProgramTime, ProgramTitle, "0");
+                        if (strEpgResult == "")
                         {
                             //Record EPG program success
                             return true;
