@@ -815,12 +815,12 @@ namespace MCEClassLibrary
                     {
                         string ServiceID = (se.GetExtendedProperty("ServiceID")).ToString();
 
-                        string strtemp = GetTitle(se);
-                        if (strtemp == "")
+                        string sTitle = GetTitle(se);
+                        if (sTitle == "")
                         {
-                            strtemp = " ";
+                            sTitle = " ";
                         }
-                        strtemp = strtemp.Replace("\"", "\"\"\"");
+                        sTitle = sTitle.Replace("\"", "\"\"\"");
 
                         string sDescription = GetDescription(se);
                         if (sDescription == "")
@@ -839,28 +839,28 @@ namespace MCEClassLibrary
 
                         DateTime dtStartTime1 = se.StartTime;
                         DateTime dtEndTime1 = se.EndTime;
-                        string sResult1 = "";
+                        string sState = "";
                         string servicename = "";
                         foreach (DataRow tempRow in dsTemp.Tables[0].Rows)
                         {
                             servicename = tempRow[0].ToString();
                             if (se.State == ScheduleEventStates.Occurring)
                             {
-                                sResult1 = "IsOccurring";
+                                sState = "IsOccurring";
                             }
                             else
                             {
-                                sResult1 = "WillOccur";
+                                sState = "WillOccur";
                             }
                         }
                         CachedScheduleEvents[sCacheKey] = "\"" +
                             servicename + "\",\"" +
                             dtStartTime1.ToLocalTime().ToFileTime().ToString() + "\",\"" +
                             dtEndTime1.ToLocalTime().ToFileTime().ToString() + "\",\"" +
-                            strtemp + "\",\"" +
+                            sTitle + "\",\"" +
                             sDescription + "\",\"" +
                             se.Id + "\",\"" +
-                            sResult1 + "\";";
+                            sState + "\";";
                     }
 
                     strResult += CachedScheduleEvents[sCacheKey];
@@ -961,8 +961,8 @@ namespace MCEClassLibrary
 
                         foreach (DataRow drGenres in dsProgramgenres.Tables[0].Rows)
                         {
-                            int iTemp = Convert.ToInt16(drGenres[0]);
-                            sGenres = dsGenres.Tables[0].Rows[iTemp - 1][0].ToString();
+                            int iGenre = Convert.ToInt16(drGenres[0]);
+                            sGenres = dsGenres.Tables[0].Rows[iGenre - 1][0].ToString();
                             sGenres = sGenres.Replace("\"", "\"\"\"");
                         }
 
@@ -972,19 +972,19 @@ namespace MCEClassLibrary
                         }
                         foreach (DataRow drTemp in dsTemp.Tables[0].Rows)
                         {
-                            string strtemp1 = drTemp[0].ToString();
-                            strtemp1 = strtemp1.Replace("\"", "\"\"\"");
+                            string sTitle = drTemp[0].ToString();
+                            sTitle = sTitle.Replace("\"", "\"\"\"");
 
-                            if (strtemp1 == "")
+                            if (sTitle == "")
                             {
-                                strtemp1 = " ";
+                                sTitle = " ";
                             }
 
-                            string sDescription1 = drTemp[1].ToString();
-                            sDescription1 = sDescription1.Replace("\"", "\"\"\"");
-                            if (sDescription1 == "")
+                            string sDescription = drTemp[1].ToString();
+                            sDescription = sDescription.Replace("\"", "\"\"\"");
+                            if (sDescription == "")
                             {
-                                sDescription1 = " ";
+                                sDescription = " ";
                             }
 
                             string sEpisodoeTitle = drTemp[2].ToString();
@@ -994,10 +994,10 @@ namespace MCEClassLibrary
                                 sEpisodoeTitle = " ";
                             }
 
-                            strResult += "\"" + strtemp1 + "\",\"" +
+                            strResult += "\"" + sTitle + "\",\"" +
                                 EPG_StartTime.ToLocalTime().ToFileTime() + "\",\"" +
                                 EPG_EndTime.ToLocalTime().ToFileTime() + "\",\"" +
-                                sDescription1 + "\",\"" +
+                                sDescription + "\",\"" +
                                 sEpisodoeTitle + "\",\"" +
                                 sGenres + "\";";
                         }
@@ -1492,12 +1492,12 @@ namespace MCEClassLibrary
                         #region Get and Fill Values
                         string ServiceID = (nearestSchedule.GetExtendedProperty("ServiceID")).ToString();
 
-                        string strtemp = GetTitle(nearestSchedule);
-                        if (strtemp == "")
+                        string sTitle = GetTitle(nearestSchedule);
+                        if (sTitle == "")
                         {
-                            strtemp = " ";
+                            sTitle = " ";
                         }
-                        strtemp = strtemp.Replace("\"", "\"\"\"");
+                        sTitle = sTitle.Replace("\"", "\"\"\"");
 
                         string sDescription = GetDescription(nearestSchedule);
                         if (sDescription == "")
@@ -1529,7 +1529,7 @@ namespace MCEClassLibrary
                             strResult += dtEndTime1.ToLocalTime().ToFileTime().ToString() + "\",\"";
 
                             //Title
-                            strResult += strtemp + "\",\"";
+                            strResult += sTitle + "\",\"";
 
                             //Description
                             strResult += sDescription + "\",\"";
@@ -1603,12 +1603,12 @@ namespace MCEClassLibrary
                     #region Get and Fill Values
                     string ServiceID = (nearestSchedule.GetExtendedProperty("ServiceID")).ToString();
 
-                    string strtemp = GetTitle(nearestSchedule);
-                    if (strtemp == "")
+                    string sTitle = GetTitle(nearestSchedule);
+                    if (sTitle == "")
                     {
-                        strtemp = " ";
+                        sTitle = " ";
                     }
-                    strtemp = strtemp.Replace("\"", "\"\"\"");
+                    sTitle = sTitle.Replace("\"", "\"\"\"");
 
                     string sDescription = GetDescription(nearestSchedule);
                     if (sDescription == "")
@@ -1640,7 +1640,7 @@ namespace MCEClassLibrary
                         strResult += dtEndTime1.ToLocalTime().ToFileTime().ToString() + "\",\"";
 
                         //Title
-                        strResult += strtemp + "\",\"";
+                        strResult += sTitle + "\",\"";
 
                         //Description
                         strResult += sDescription + "\",\"";
@@ -1722,8 +1722,8 @@ namespace MCEClassLibrary
         #region WatchChannelList
         private void WatchChannelList(object sender, ElapsedEventArgs e)
         {
-            string temp = GetMCEDBchannellist();
-            if (MCEDBChannelList != temp)
+            string sChannelList = GetMCEDBchannellist();
+            if (MCEDBChannelList != sChannelList)
             {
                 Trace.WriteLine("[CMCEClassLibrary] WatchChannelList probe change!!");
                 #region Update the MCEChannelListChanged Value To "1"!!
@@ -1731,7 +1731,7 @@ namespace MCEClassLibrary
                 regLiveStream.SetValue(@"MCEChannelListChanged", "1");
                 regLiveStream.Close();
                 #endregion
-                MCEDBChannelList = temp;
+                MCEDBChannelList = sChannelList;
             }
         }
         #endregion
@@ -1813,15 +1813,15 @@ namespace MCEClassLibrary
                         #region OnScheduleEventStateChanged
                         CurrentRecord = null;
                         #region Update the LiveStreaming Value To "0"!!
-                        RegistryKey regLiveStreamTemp = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\NordeVel\NordeVel Live", true);
-                        regLiveStreamTemp.SetValue(@"LiveStreaming", "0");
-                        regLiveStreamTemp.Close();
+                        RegistryKey regLiveStream = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\NordeVel\NordeVel Live", true);
+                        regLiveStream.SetValue(@"LiveStreaming", "0");
+                        regLiveStream.Close();
                         #endregion
 
                         #region Update the currentRecordError To "1"!!
-                        RegistryKey currentRecordErrorTemp = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\NordeVel\NordeVel Live", true);
-                        currentRecordErrorTemp.SetValue(@"currentRecordError", "1");
-                        currentRecordErrorTemp.Close();
+                        RegistryKey regRecordError = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\NordeVel\NordeVel Live", true);
+                        regRecordError.SetValue(@"currentRecordError", "1");
+                        regRecordError.Close();
                         #endregion
 
                         bool nSet = SetEvent(MCENextScheduleEvent);
@@ -1836,9 +1836,9 @@ namespace MCEClassLibrary
                         #region OnScheduleEventStateChanged
                         CurrentRecord = null;
                         #region Update the LiveStreaming Value To "0"!!
-                        RegistryKey regLiveStreamTest = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\NordeVel\NordeVel Live", true);
-                        regLiveStreamTest.SetValue(@"LiveStreaming", "0");
-                        regLiveStreamTest.Close();
+                        RegistryKey regLiveStream = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\NordeVel\NordeVel Live", true);
+                        regLiveStream.SetValue(@"LiveStreaming", "0");
+                        regLiveStream.Close();
                         #endregion
 
                         #region Update the currentRecordPath To "" While Live TV Record Ended!!
