@@ -124,7 +124,7 @@ namespace MCEClassLibrary
         #endregion
 
         #region AddMCESchedule
-        private static void CreateMenualRecordRequestXML(string id, string StartTime, string duration, string RepeatMode)
+        private static void CreateManualRecordRequestXML(string id, string StartTime, string duration, string RepeatMode)
         {
             XmlWriter writer;
             XmlWriterSettings settings = new XmlWriterSettings();
@@ -178,7 +178,7 @@ namespace MCEClassLibrary
             bIsCurrentIDset = false;
             try
             {
-                CreateMenualRecordRequestXML(id, StartTime, duration, RepeatMode);
+                CreateManualRecordRequestXML(id, StartTime, duration, RepeatMode);
 
                 Trace.WriteLine("[CMCEClassLibrary] new FileStream");
 
@@ -987,18 +987,18 @@ namespace MCEClassLibrary
                                 sDescription = " ";
                             }
 
-                            string sEpisodoeTitle = drTemp[2].ToString();
-                            sEpisodoeTitle = sEpisodoeTitle.Replace("\"", "\"\"\"");
-                            if (sEpisodoeTitle == "")
+                            string sEpisodeTitle = drTemp[2].ToString();
+                            sEpisodeTitle = sEpisodeTitle.Replace("\"", "\"\"\"");
+                            if (sEpisodeTitle == "")
                             {
-                                sEpisodoeTitle = " ";
+                                sEpisodeTitle = " ";
                             }
 
                             strResult += "\"" + sTitle + "\",\"" +
                                 EPG_StartTime.ToLocalTime().ToFileTime() + "\",\"" +
                                 EPG_EndTime.ToLocalTime().ToFileTime() + "\",\"" +
                                 sDescription + "\",\"" +
-                                sEpisodoeTitle + "\",\"" +
+                                sEpisodeTitle + "\",\"" +
                                 sGenres + "\";";
                         }
                     }
